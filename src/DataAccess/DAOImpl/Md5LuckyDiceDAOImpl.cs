@@ -914,9 +914,9 @@ namespace Md5LuckyDice.Server.DataAccess.DAOImpl
                 dbhelper = new DBHelper(Config.Md5LuckyDiceConn);
 
                 List<SqlParameter> parameters = new List<SqlParameter>();
-                // The page number is passed as the start row, and the page size is fixed at 10
+                // START_ROW is the 1-based first row of the page, and the page size is fixed at 10
                 // rows.
-                parameters.Add(new SqlParameter("@START_ROW", page));
+                parameters.Add(new SqlParameter("@START_ROW", (page - 1) * 10 + 1));
                 parameters.Add(new SqlParameter("@MAX_ROWS", 10));
                 parameters.Add(new SqlParameter("@_TotalRecord", SqlDbType.Int) { Direction = ParameterDirection.Output });
 
