@@ -10,6 +10,7 @@ namespace Md5LuckyDice.Server
     {
       GlobalConfiguration.Configure(WebApiConfig.Register);
       StartTimerAuto();
+      StartTimerAutoReset();
     }
 
     private static void StartTimerAuto()

@@ -14,8 +14,8 @@ namespace Md5LuckyDice.Server.App_Start
     {
         /// <summary>
         /// Lazy builds the options once, but PolicyResolver runs per request and re-reads
-        /// AllowedDomains each time. The setting must exist. Entries are added untrimmed, so "a, b"
-        /// stores " b", and that origin will not match.
+        /// AllowedDomains each time. The setting must exist. Entries are trimmed, so "a, b" allows
+        /// both origins.
         /// </summary>
         private static readonly Lazy<CorsOptions> SignalrCorsOptions = new Lazy<CorsOptions>(() =>
                                                                             new CorsOptions
@@ -32,7 +32,7 @@ namespace Md5LuckyDice.Server.App_Start
                                                                                         };
 
                                                                                         foreach (var domain in ConfigurationManager.AppSettings["AllowedDomains"].Split(',').ToList())
-                                                                                            policy.Origins.Add(domain);
+                                                                                            policy.Origins.Add(domain.Trim());
 
                                                                                         return Task.FromResult(policy);
                                                                                     }

@@ -87,7 +87,7 @@ namespace Md5LuckyDice.Server.Hubs
           Clients.Caller.message("Vui lòng đăng nhập!");
           return -1001;
         }
-        if (Md5LuckyDiceRedisHandler.Instance.CurrentState != State.Bet)
+        if (Md5LuckyDiceRedisHandler.Instance.CurrentState != GameState.Betting)
         {
           Clients.Caller.message("Vui lòng chờ phiên tiếp theo!");
           return -14;
