@@ -74,6 +74,22 @@ namespace Md5LuckyDice.Tests
     }
 
     [Fact]
+    public async Task Cors_AllowsTheListedOriginsOnly()
+    {
+      using (var http = new System.Net.Http.HttpClient())
+      {
+        foreach (string origin in new[] { "http://127.0.0.1:8080", "http://elsewhere.test" })
+        {
+          var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, Url + "/signalr/negotiate?clientProtocol=1.5");
+          request.Headers.Add("Origin", origin);
+          var response = await http.SendAsync(request);
+          // The second entry of "a, b" is listed too.
+          Assert.Equal(origin.Contains("127.0.0.1"), response.Headers.Contains("Access-Control-Allow-Origin"));
+        }
+      }
+    }
+
+    [Fact]
     public async Task Disconnect_EndsTheConnection_AndTheAccountCanComeBack()
     {
       Account account = NewAccount(0);
