@@ -7,7 +7,7 @@ RUN="$ROOT/.run"
 mkdir -p "$RUN"
 
 need=""
-for p in mono-complete mono-fastcgi-server4 nginx mariadb-server redis-server; do
+for p in mono-complete mono-fastcgi-server4 nginx mariadb-server redis-server curl; do
   dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"
 done
 if [ -n "$need" ]; then

@@ -19,7 +19,7 @@ namespace Md5LuckyDice.Tests
     public Account Winner, Loser, Poor;
     public Player WinnerPlayer, LoserPlayer, Watcher;
     public long SessionId;
-    public int WinnerBet, LoserBet, PoorBet, BlockedBet, LateBet;
+    public int WinnerBet, LoserBet, FastBet, PoorBet, BlockedBet, LateBet;
     public string KeysDuringRound;
     public JToken Result;
 
@@ -41,7 +41,10 @@ namespace Md5LuckyDice.Tests
       SessionId = (long)(await Watcher.Message("Md5sessionInfo", s => (long)s["SessionID"] > current && (int)s["CurrentState"] == 0, 150))["SessionID"];
       Sql("DELETE FROM manual_dice WHERE SessionID > @p0", SessionId);
       WinnerBet = await WinnerPlayer.Bet(10000, 0);
-      LoserBet = await LoserPlayer.Bet(20000, 1);
+      // Two bets at once: MaxSpinPerSecond 2 allows one per 500 ms.
+      int[] both = await Task.WhenAll(LoserPlayer.Bet(20000, 1), LoserPlayer.Bet(20000, 1));
+      LoserBet = both.Max();
+      FastBet = both.Min();
       using (Player poor = await Player.Enter(Poor))
         PoorBet = await poor.Bet(5000, 0);
       using (Player blocked = await Player.Enter(Blocked))
@@ -78,6 +81,7 @@ namespace Md5LuckyDice.Tests
       Assert.Equal(1, round.LoserBet);
       JToken success = await round.WinnerPlayer.Message("Md5betSuccess", b => (int)b["BetSide"] == 0, 5);
       Assert.Equal(10000, (long)success["BetValue"]);
+      Assert.Equal(-1003, round.FastBet);
       Assert.Equal(-3, round.PoorBet);
       Assert.Equal(-1005, round.BlockedBet);
       Assert.Equal(-14, round.LateBet);
