@@ -11,14 +11,10 @@ namespace System.Web.Cors
 {
     public class CorsPolicy
     {
-        public bool AllowAnyOrigin { get; set; }
         public bool AllowAnyMethod { get; set; }
         public bool AllowAnyHeader { get; set; }
         public bool SupportsCredentials { get; set; }
-        public long? PreflightMaxAge { get; set; }
         public ICollection<string> Origins { get; } = new List<string>();
-        public ICollection<string> Methods { get; } = new List<string>();
-        public ICollection<string> Headers { get; } = new List<string>();
     }
 }
 
@@ -46,24 +42,17 @@ namespace Microsoft.Owin.Cors
                 return preflight;
             var policy = PolicyProvider.PolicyResolver(req).GetAwaiter().GetResult();
             if (policy == null) return preflight;
-            bool allowed = policy.AllowAnyOrigin || policy.Origins.Any(o => string.Equals(o, origin, StringComparison.OrdinalIgnoreCase));
-            if (!allowed) return preflight;
-            if (preflight && !policy.AllowAnyMethod && !policy.Methods.Contains(wantMethod, StringComparer.OrdinalIgnoreCase))
-                return true;
-            res.AppendHeader("Access-Control-Allow-Origin", policy.AllowAnyOrigin && !policy.SupportsCredentials ? "*" : origin);
-            if (!policy.AllowAnyOrigin || policy.SupportsCredentials) res.AppendHeader("Vary", "Origin");
+            if (!policy.Origins.Any(o => string.Equals(o, origin, StringComparison.OrdinalIgnoreCase))) return preflight;
+            // A preflight the policy allows no method for is answered without CORS headers.
+            if (preflight && !policy.AllowAnyMethod) return true;
+            res.AppendHeader("Access-Control-Allow-Origin", origin);
+            res.AppendHeader("Vary", "Origin");
             if (policy.SupportsCredentials) res.AppendHeader("Access-Control-Allow-Credentials", "true");
             if (!preflight) return false;
             res.AppendHeader("Access-Control-Allow-Methods", wantMethod);
             string wantHeaders = req.Headers["Access-Control-Request-Headers"];
-            if (!string.IsNullOrEmpty(wantHeaders))
-            {
-                var headers = wantHeaders.Split(',').Select(h => h.Trim()).Where(h => h.Length > 0);
-                if (!policy.AllowAnyHeader) headers = headers.Where(h => policy.Headers.Contains(h, StringComparer.OrdinalIgnoreCase));
-                string list = string.Join(",", headers);
-                if (list.Length > 0) res.AppendHeader("Access-Control-Allow-Headers", list);
-            }
-            if (policy.PreflightMaxAge.HasValue) res.AppendHeader("Access-Control-Max-Age", policy.PreflightMaxAge.Value.ToString());
+            if (policy.AllowAnyHeader && !string.IsNullOrEmpty(wantHeaders))
+                res.AppendHeader("Access-Control-Allow-Headers", wantHeaders);
             return true;
         }
     }

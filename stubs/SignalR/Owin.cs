@@ -15,12 +15,10 @@ namespace Owin
 {
     public interface IAppBuilder
     {
-        IDictionary<string, object> Properties { get; }
     }
 
     internal sealed class AppBuilder : IAppBuilder
     {
-        public IDictionary<string, object> Properties { get; } = new Dictionary<string, object>();
     }
 
     public static class OwinExtensions
@@ -31,12 +29,9 @@ namespace Owin
             return app;
         }
 
-        public static IAppBuilder MapSignalR(this IAppBuilder app) { return app.MapSignalR("/signalr", new HubConfiguration()); }
-        public static IAppBuilder MapSignalR(this IAppBuilder app, HubConfiguration configuration) { return app.MapSignalR("/signalr", configuration); }
-
-        public static IAppBuilder MapSignalR(this IAppBuilder app, string path, HubConfiguration configuration)
+        public static IAppBuilder MapSignalR(this IAppBuilder app, HubConfiguration configuration)
         {
-            SignalRHost.Map(path, configuration ?? new HubConfiguration());
+            SignalRHost.Map("/signalr", configuration);
             return app;
         }
     }
@@ -65,21 +60,8 @@ namespace Microsoft.Owin.Host.SystemWeb
         private static bool RunStartup()
         {
             string name = System.Configuration.ConfigurationManager.AppSettings["owin:AppStartup"];
-            if (string.Equals(System.Configuration.ConfigurationManager.AppSettings["owin:AutomaticAppStartup"], "false", StringComparison.OrdinalIgnoreCase))
-                return false;
-            Type type = string.IsNullOrEmpty(name) ? null : Type.GetType(name, false);
-            foreach (var asm in AppAssemblies())
-            {
-                if (type != null) break;
-                type = string.IsNullOrEmpty(name)
-                    ? asm.GetType(asm.GetName().Name + ".Startup", false)
-                    : asm.GetType(name, false, true);
-            }
-            if (type == null)
-            {
-                if (string.IsNullOrEmpty(name)) return false;
-                throw new EntryPointNotFoundException("owin:AppStartup class '" + name + "' was not found.");
-            }
+            Type type = AppAssemblies().Select(a => a.GetType(name, false, true)).FirstOrDefault(t => t != null);
+            if (type == null) throw new EntryPointNotFoundException("owin:AppStartup class '" + name + "' was not found.");
             var method = type.GetMethod("Configuration", new[] { typeof(global::Owin.IAppBuilder) });
             if (method == null) throw new EntryPointNotFoundException(type.FullName + " has no Configuration(IAppBuilder) method.");
             try { method.Invoke(method.IsStatic ? null : Activator.CreateInstance(type), new object[] { new global::Owin.AppBuilder() }); }
