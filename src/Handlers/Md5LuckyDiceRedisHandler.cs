@@ -65,10 +65,10 @@ namespace Md5LuckyDice.Server.Handlers
     public int TimeLeft { get; private set; }
     public string Md5Encrypt { get; private set; }
 
-    public long TotalBetTai { get { return Totals(KeyType.TotalBet)[(int)BetSide.Tai]; } }
-    public long TotalBetXiu { get { return Totals(KeyType.TotalBet)[(int)BetSide.Xiu]; } }
-    public long TotalAccountTai { get { return Totals(KeyType.Turn)[(int)BetSide.Tai]; } }
-    public long TotalAccountXiu { get { return Totals(KeyType.Turn)[(int)BetSide.Xiu]; } }
+    public long TotalBetTai { get { return PerSide(SessionID, KeyType.TotalBet)[(int)BetSide.Tai]; } }
+    public long TotalBetXiu { get { return PerSide(SessionID, KeyType.TotalBet)[(int)BetSide.Xiu]; } }
+    public long TotalAccountTai { get { return PerSide(SessionID, KeyType.Turn)[(int)BetSide.Tai]; } }
+    public long TotalAccountXiu { get { return PerSide(SessionID, KeyType.Turn)[(int)BetSide.Xiu]; } }
 
     public int[] Dice
     {
@@ -90,9 +90,15 @@ namespace Md5LuckyDice.Server.Handlers
       get { return GlobalHost.ConnectionManager.GetHubContext<Md5LuckyDiceHub>().Clients.All; }
     }
 
+    /// <summary>What every cache key of the session starts with.</summary>
+    private static string SessionKeyPrefix(long sessionId)
+    {
+      return CachingHandler.Instance.GeneralRedisKey(Prefix, "Session" + sessionId + ".");
+    }
+
     private static string Key(long sessionId, KeyType type, string suffix = "")
     {
-      return CachingHandler.Instance.GeneralRedisKey(Prefix, string.Format("Session{0}.{1}{2}", sessionId, type, suffix));
+      return SessionKeyPrefix(sessionId) + type + suffix;
     }
 
     private static string JackpotKey
@@ -100,9 +106,10 @@ namespace Md5LuckyDice.Server.Handlers
       get { return CachingHandler.Instance.GeneralRedisKey(Prefix, KeyType.Jackpot.ToString()); }
     }
 
-    private long[] Totals(KeyType type)
+    /// <summary>A value per side (Tài, Xỉu) kept under the session's key.</summary>
+    private long[] PerSide(long sessionId, KeyType type, string suffix = "")
     {
-      return cache.Get<long[]>(Key(SessionID, type)) ?? new long[2];
+      return cache.Get<long[]>(Key(sessionId, type, suffix)) ?? new long[2];
     }
 
     /// <summary>Adds a stake, and a new account when it is the account's first on that side.</summary>
@@ -110,8 +117,8 @@ namespace Md5LuckyDice.Server.Handlers
     {
       lock (thisLock)
       {
-        long[] totalBet = cache.Get<long[]>(Key(sessionId, KeyType.TotalBet)) ?? new long[2];
-        long[] turn = cache.Get<long[]>(Key(sessionId, KeyType.Turn)) ?? new long[2];
+        long[] totalBet = PerSide(sessionId, KeyType.TotalBet);
+        long[] turn = PerSide(sessionId, KeyType.Turn);
         totalBet[side] += money;
         turn[side] += accounts;
         cache.Set(Key(sessionId, KeyType.TotalBet), totalBet);
@@ -291,9 +298,13 @@ namespace Md5LuckyDice.Server.Handlers
       if (bots == null) return new List<BotBetInfo>();
       foreach (BotBetInfo bot in bots)
       {
-        int second;
-        bot.BetAt = (bot.RangeValues ?? string.Empty).Split(',')
-          .Where(s => int.TryParse(s.Trim(), out second)).Select(s => int.Parse(s.Trim())).ToList();
+        bot.BetAt = new List<int>();
+        foreach (string value in (bot.RangeValues ?? string.Empty).Split(','))
+        {
+          int second;
+          if (int.TryParse(value, out second))
+            bot.BetAt.Add(second);
+        }
       }
       return bots;
     }
@@ -364,11 +375,10 @@ namespace Md5LuckyDice.Server.Handlers
 
       lock (thisLock)
       {
-        string stakeKey = Key(sessionId, KeyType.Bet, "." + accountId);
-        long[] stake = cache.Get<long[]>(stakeKey) ?? new long[2];
+        long[] stake = PerSide(sessionId, KeyType.Bet, "." + accountId);
         int newAccount = stake[betSide] == 0 ? 1 : 0;
         stake[betSide] += betValue;
-        cache.Set(stakeKey, stake);
+        cache.Set(Key(sessionId, KeyType.Bet, "." + accountId), stake);
         AddTotals(sessionId, betSide, betValue, newAccount);
         betValueResult = stake[betSide];
 
@@ -384,7 +394,7 @@ namespace Md5LuckyDice.Server.Handlers
 
     public void BetOfAccount(long accId)
     {
-      long[] stake = cache.Get<long[]>(Key(SessionID, KeyType.Bet, "." + accId)) ?? new long[2];
+      long[] stake = PerSide(SessionID, KeyType.Bet, "." + accId);
       PushToAccount(accId, c => c.Md5betOfAccount(stake[(int)BetSide.Tai], stake[(int)BetSide.Xiu]));
     }
 
@@ -412,7 +422,7 @@ namespace Md5LuckyDice.Server.Handlers
     /// </summary>
     public void RemoveByKeyParttern()
     {
-      string current = Key(SessionID, KeyType.TotalBet).Replace(KeyType.TotalBet.ToString(), string.Empty);
+      string current = SessionKeyPrefix(SessionID);
       foreach (string key in cache.Keys(CachingHandler.Instance.GeneralRedisKey(Prefix, "Session*")))
       {
         if (!key.StartsWith(current))
