@@ -74,7 +74,7 @@ namespace Md5LuckyDice.Tests
     }
 
     [Fact]
-    public async Task Cors_AllowsTheListedOriginsOnly()
+    public async Task Cors_AllowsTheListedOriginsOnly_AndNoJsonp()
     {
       using (var http = new System.Net.Http.HttpClient())
       {
@@ -86,6 +86,9 @@ namespace Md5LuckyDice.Tests
           // The second entry of "a, b" is listed too.
           Assert.Equal(origin.Contains("127.0.0.1"), response.Headers.Contains("Access-Control-Allow-Origin"));
         }
+        // No JSONP: a callback parameter still gets plain JSON, which a foreign page cannot read.
+        string negotiate = await http.GetStringAsync(Url + "/signalr/negotiate?clientProtocol=1.5&callback=cb");
+        Assert.StartsWith("{", negotiate);
       }
     }
 

@@ -51,7 +51,7 @@ namespace Md5LuckyDice.Server.App_Start
             
             var hubConfig = new HubConfiguration()
             {
-                EnableJSONP = true,
+                EnableJSONP = false,
                 EnableDetailedErrors = true,
                 EnableJavaScriptProxies = true
             };
