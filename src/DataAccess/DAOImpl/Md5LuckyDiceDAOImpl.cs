@@ -928,8 +928,9 @@ namespace Md5LuckyDice.Server.DataAccess.DAOImpl
 
                 NLogManager.Debug(JsonConvert.SerializeObject(jackpotRates));
 
-                // When the rate call returns null, both percentages keep their default values.
-                if (jackpotRates != null)
+                // When the rate call returns null or no rows, both percentages keep their default
+                // values.
+                if (jackpotRates != null && jackpotRates.Count > 0)
                 {
                     long multi = 100;
                     // A single rate row means every bet landed on one side. Type 6 is mapped to
