@@ -160,18 +160,15 @@ namespace Md5LuckyDice.Server.Hubs
             request.ContentLength = bytes.Length;
 
             // get stream data out of our request
-            Stream os = request.GetRequestStream();
-
-            os.Write(bytes, 0, bytes.Length);
-            os.Close();
+            using (Stream os = request.GetRequestStream())
+              os.Write(bytes, 0, bytes.Length);
 
             // The body is read and dropped; the call only has to complete so errors get logged.
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse(); //!< Lấy Response
-
-            StreamReader oReader = new StreamReader(response.GetResponseStream());
-            string ret = oReader.ReadToEnd();
-
-            response.Close();
+            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse()) //!< Lấy Response
+            using (StreamReader oReader = new StreamReader(response.GetResponseStream()))
+            {
+              string ret = oReader.ReadToEnd();
+            }
 
           }
           catch (Exception ex)
