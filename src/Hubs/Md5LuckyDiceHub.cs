@@ -136,15 +136,15 @@ namespace Md5LuckyDice.Server.Hubs
         // never changes the returned result.
         System.Threading.ThreadPool.QueueUserWorkItem((o) =>
         {
-          string connStr = "http://localhost:5005/push-system-send";
-          string json2 = new JavaScriptSerializer().Serialize(new
+          string url = "http://localhost:5005/push-system-send";
+          string json = new JavaScriptSerializer().Serialize(new
           {
             message = "Game: TÀI XỈU MD5" + " - Tài khoản: [" + nickname + "] - Cửa đặt [" + (betSide == 1 ? "Xỉu" : "Tài") + "] - Tổng tiền đặt trong phiên: [" + string.Format("{0:C0}", Convert.ToDecimal(betValue)) + "]",
             gameid = 13
           });
           try
           {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(connStr); //!< Tạo request
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url); //!< Tạo request
 
             request.KeepAlive = false;
             // HTTP/1.0 without keep-alive opens a fresh connection per notification.
@@ -156,7 +156,7 @@ namespace Md5LuckyDice.Server.Hubs
             request.Headers.Add("Accept-Language", "en-US,en;q=0.5");
 
             // Convert the JSON body to a byte array for transmitting.
-            byte[] bytes = Encoding.UTF8.GetBytes(json2);
+            byte[] bytes = Encoding.UTF8.GetBytes(json);
             request.ContentLength = bytes.Length;
 
             // get stream data out of our request
@@ -167,7 +167,7 @@ namespace Md5LuckyDice.Server.Hubs
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse()) //!< Lấy Response
             using (StreamReader oReader = new StreamReader(response.GetResponseStream()))
             {
-              string ret = oReader.ReadToEnd();
+              oReader.ReadToEnd();
             }
 
           }
