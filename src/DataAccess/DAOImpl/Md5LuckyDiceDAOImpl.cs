@@ -269,7 +269,6 @@ namespace Md5LuckyDice.Server.DataAccess.DAOImpl
         public List<SessionResult> GetAwardSession(long sessionId, int serviceId)
         {
             DBHelper dbhelper = null;
-            List<SessionResult> lstReturn = null;
             try
             {
                 SqlParameter[] parameters = new SqlParameter[2];
@@ -279,9 +278,7 @@ namespace Md5LuckyDice.Server.DataAccess.DAOImpl
                 dbhelper = new DBHelper(Config.Md5LuckyDiceConn);
                 // Returns null on an exception, not an empty list, so callers must null-check. The
                 // same applies to the other list getters in this class.
-                lstReturn = dbhelper.GetListSP<SessionResult>("SP_AwardSession", parameters);
-
-                return lstReturn;
+                return dbhelper.GetListSP<SessionResult>("SP_AwardSession", parameters);
             }
             catch (Exception ex)
             {
@@ -922,9 +919,8 @@ namespace Md5LuckyDice.Server.DataAccess.DAOImpl
 
                 list = dbhelper.GetListSP<JackpotDetail>("SP_Jackpot_Session", parameters.ToArray());
 
-                List<SqlParameter> parameters2 = new List<SqlParameter>();
-                // SP_Jackpot_Rate takes no parameters, so an empty array is passed.
-                List<JackpotRate> jackpotRates = dbhelper.GetListSP<JackpotRate>("SP_Jackpot_Rate", parameters2.ToArray());
+                // SP_Jackpot_Rate takes no parameters.
+                List<JackpotRate> jackpotRates = dbhelper.GetListSP<JackpotRate>("SP_Jackpot_Rate");
 
                 NLogManager.Debug(JsonConvert.SerializeObject(jackpotRates));
 
@@ -955,7 +951,7 @@ namespace Md5LuckyDice.Server.DataAccess.DAOImpl
                         // remainder so both sides always add up to 100. Example: counts 3 and 5
                         // give 300 / 8 = 37 for Tai and 63 for Xiu; the rounding loss always goes
                         // to Xiu.
-                        jackpots.percentTai = (long)((jackpotRates[0].Count * multi) / (jackpotRates[0].Count + jackpotRates[1].Count));
+                        jackpots.percentTai = (jackpotRates[0].Count * multi) / (jackpotRates[0].Count + jackpotRates[1].Count);
                         jackpots.percentXiu =100- jackpots.percentTai;
                     }
                 }
