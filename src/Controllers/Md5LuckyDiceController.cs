@@ -23,11 +23,10 @@ namespace Md5LuckyDice.Server.Controllers
         {
             try
             {
-                List<DataAccess.DTO.SoiCau> listRes = null;
                 // One key for all callers, so top is not part of it. The first call after expiry
                 // sets the row count everyone gets for the next 60 seconds.
                 var cacheKey = CachingHandler.Instance.GeneralRedisKey("TaiXiuMD5", "SoiCau");
-                listRes = CachingHandler.Instance.GetListCache<DataAccess.DTO.SoiCau>(cacheKey);
+                List<DataAccess.DTO.SoiCau> listRes = CachingHandler.Instance.GetListCache<DataAccess.DTO.SoiCau>(cacheKey);
 
                 if (listRes != null) return listRes;
 
@@ -74,10 +73,9 @@ namespace Md5LuckyDice.Server.Controllers
         {
             try
             {
-                List<DataAccess.DTO.BigWinner> listRes = null;
                 // Shared across all callers and kept for 60 seconds, like the trend list.
                 var cacheKey = CachingHandler.Instance.GeneralRedisKey("TaiXiuMD5", "BigWinner");
-                listRes = CachingHandler.Instance.GetListCache<DataAccess.DTO.BigWinner>(cacheKey);
+                List<DataAccess.DTO.BigWinner> listRes = CachingHandler.Instance.GetListCache<DataAccess.DTO.BigWinner>(cacheKey);
 
                 if (listRes != null) return listRes;
 
@@ -143,15 +141,13 @@ namespace Md5LuckyDice.Server.Controllers
             try
             {
                 long accountId = AccountSession.AccountID;
-                
-                var res = new DataAccess.DTO.EventHonorsLumped();
 
                 // Any cordType other than 1 shares the "Lost" key, and top is not part of the key.
                 // For example, account 42, cordType 1 and recallCode 3 give "Honors.42.Win.3".
                 var cacheKey = CachingHandler.Instance.GeneralRedisKey("TaiXiuMD5", $"Honors.{accountId}.{((cordType == 1) ? "Win" : "Lost")}.{recallCode}");
-                RedisCacheProvider RedisProvider = new RedisCacheProvider();
+                RedisCacheProvider redisProvider = new RedisCacheProvider();
 
-                res = RedisProvider.Get<DataAccess.DTO.EventHonorsLumped>(cacheKey);
+                var res = redisProvider.Get<DataAccess.DTO.EventHonorsLumped>(cacheKey);
 
                 // A cached value with an empty LstEventHonors counts as a miss, so an empty
                 // leaderboard is re-queried on every call.
@@ -162,7 +158,7 @@ namespace Md5LuckyDice.Server.Controllers
                 if (res == null)
                     res = new DataAccess.DTO.EventHonorsLumped();
 
-                RedisProvider.SetSecond(cacheKey, res, 120);
+                redisProvider.SetSecond(cacheKey, res, 120);
                 return res;
             }
             catch (Exception ex) { NLogManager.PublishException(ex); return null; }
