@@ -3,11 +3,11 @@ using System;
 namespace Md5LuckyDice.Server.Handlers
 {
   /// <summary>
-  /// Even minutes write ccuEven, odd minutes ccuOld.
+  /// Even minutes write ccuEven, odd minutes ccuOdd.
   /// </summary>
   public class Ccus
   {
-    public Ccu ccuOld = new Ccu();
+    public Ccu ccuOdd = new Ccu();
     public Ccu ccuEven = new Ccu();
     private object thisLock = new object();
 
@@ -20,7 +20,7 @@ namespace Md5LuckyDice.Server.Handlers
       if (DateTime.Now.Minute % 2 == 0)
         return ccuEven;
       else
-        return ccuOld;
+        return ccuOdd;
     }
 
     public Ccu Add(int Type, long UserId)
@@ -49,7 +49,7 @@ namespace Md5LuckyDice.Server.Handlers
         }
         else
         {
-          ccu = ccuOld;
+          ccu = ccuOdd;
           pos = 1;
         }
         int android = ccu.Android.Count;
