@@ -3,7 +3,6 @@ using Microsoft.Owin.Cors;
 using Owin;
 using System;
 using System.Configuration;
-using System.Linq;
 using System.Threading.Tasks;
 
 using System.Web.Cors;
@@ -31,7 +30,7 @@ namespace Md5LuckyDice.Server.App_Start
                                                                                             SupportsCredentials = true
                                                                                         };
 
-                                                                                        foreach (var domain in ConfigurationManager.AppSettings["AllowedDomains"].Split(',').ToList())
+                                                                                        foreach (var domain in ConfigurationManager.AppSettings["AllowedDomains"].Split(','))
                                                                                             policy.Origins.Add(domain.Trim());
 
                                                                                         return Task.FromResult(policy);
