@@ -22,12 +22,12 @@ namespace Md5LuckyDice.Server.DataAccess.Model
         /// </summary>
         public void Update()
         {
-            int nDeff = 100;
+            int factor = 100;
             if(IsJackpot())
             {
-                nDeff = 10000;
+                factor = 10000;
             }
-            if (Count >= Rate * nDeff)
+            if (Count >= Rate * factor)
             {
                 Count = 0;
                 return;
@@ -37,13 +37,13 @@ namespace Md5LuckyDice.Server.DataAccess.Model
         // Đếm còn bao nhiêu trước khi quay đến lần jack
         public int GetCountRate()
         {
-            int nDeff = 100;
+            int factor = 100;
             if (IsJackpot())
             {
-                nDeff = 10000;
+                factor = 10000;
             }
             // Rate 3, Count 50, non-triple leaves 250.
-            return Rate * nDeff - Count;
+            return Rate * factor - Count;
         }
 
         public bool IsJackpot()
