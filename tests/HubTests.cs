@@ -8,7 +8,7 @@ using static Md5LuckyDice.Tests.Server;
 
 namespace Md5LuckyDice.Tests
 {
-  /// <summary>The hub's jobs that need no particular round.</summary>
+  /// <summary>The hub's calls that need no particular round.</summary>
   public class HubTests
   {
     [Fact]
